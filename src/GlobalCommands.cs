@@ -33,12 +33,11 @@ namespace Melvonor.Modbus.Simulator
             {
                 try
                 {
-                    // A text parameter that is not a number gives a FormatException and a message;
-                    // a number outside 0..65535 gives an OverflowException, which is not caught
-                    // here.
+                    // A text parameter that is not a number gives a FormatException, and a number
+                    // outside 0..65535 an OverflowException; both show the same message.
                     registerValue.Value = Convert.ToUInt16(args.Parameter);
                 }
-                catch (FormatException)
+                catch (Exception e) when (e is FormatException || e is OverflowException)
                 {
                     MessageBox.Show(Localization.GetResourceString("writeCommandUShortErrorMsg"), ModbusSimulatorViewModel.Title, MessageBoxButton.OK, MessageBoxImage.Exclamation);
                 }

@@ -140,6 +140,7 @@ namespace Melvonor.Modbus.Simulator
     /// </summary>
     private async Task StartAsync()
     {
+      ModbusTCPIPViewModel[] plcCollection = { };
       try
       {
         this.m_aggregator.Initialize();
@@ -147,7 +148,7 @@ namespace Melvonor.Modbus.Simulator
         // The static port base is set before any PLC is created or started.
         TcpPortPool.PortNumberBase = this.PortNumberBase;
 
-        ModbusTCPIPViewModel[] plcCollection = new ModbusTCPIPViewModel[this.PLCNumber];
+        plcCollection = new ModbusTCPIPViewModel[this.PLCNumber];
         this.PLCList.Clear();
         for (int i = 0; i < this.PLCNumber; i++)
         {
@@ -168,6 +169,14 @@ namespace Melvonor.Modbus.Simulator
       }
       catch (Exception e)
       {
+        // The PLCs that did start release their ports, and the aggregator is emptied for the next
+        // start.
+        foreach (ModbusTCPIPViewModel plc in plcCollection.Where(plc => plc != null))
+        {
+          plc.Dispose();
+        }
+        this.m_aggregator.Clear();
+
         string errorMessage = string.Format(Localization.GetResourceString("startSimulationErrorMsg"), e.ToString());
         MessageBox.Show(errorMessage, Localization.GetResourceString("startDialogTitle"), MessageBoxButton.OK);
         return;
