@@ -93,8 +93,9 @@ namespace Melvonor.Modbus.Simulator.Tests
             {
                 WaitFor(() => plc.Status == TcpConnectionStatus.Connected);
             }
-            WaitFor(() => plc.Status == TcpConnectionStatus.Listening);
-            Assert.Equal(2, statusChanges);
+            // Connected, then Listening again, each relayed as PropertyChanged "Status".
+            WaitFor(() => Volatile.Read(ref statusChanges) == 2);
+            Assert.Equal(TcpConnectionStatus.Listening, plc.Status);
 
             // Stopped with a driver connected, the port is free again at once.
             using (Connect(plc.Port))
