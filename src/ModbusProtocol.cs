@@ -122,6 +122,22 @@ namespace Melvonor.Modbus.Simulator
             return response;
         }
 
+        /// <summary>
+        /// Reads until count bytes have arrived, however many TCP reads they take; false when the
+        /// driver closes first.
+        /// </summary>
+        protected static async Task<bool> ReadExactlyAsync(Stream stream, byte[] buffer, int offset, int count)
+        {
+            while (count > 0)
+            {
+                int read = await stream.ReadAsync(buffer, offset, count).ConfigureAwait(false);
+                if (read == 0) return false;
+                offset += read;
+                count -= read;
+            }
+            return true;
+        }
+
         protected static int ReadUInt16(byte[] buffer, int offset)
         {
             return (buffer[offset] << 8) | buffer[offset + 1];
@@ -184,22 +200,6 @@ namespace Melvonor.Modbus.Simulator
             Buffer.BlockCopy(pdu, 0, response, HeaderLength, pdu.Length);
             return response;
         }
-
-        /// <summary>
-        /// Reads until count bytes have arrived, however many TCP reads they take; false when the
-        /// driver closes first.
-        /// </summary>
-        private static async Task<bool> ReadExactlyAsync(Stream stream, byte[] buffer, int offset, int count)
-        {
-            while (count > 0)
-            {
-                int read = await stream.ReadAsync(buffer, offset, count).ConfigureAwait(false);
-                if (read == 0) return false;
-                offset += read;
-                count -= read;
-            }
-            return true;
-        }
     }
 
     /// <summary>
@@ -208,19 +208,34 @@ namespace Melvonor.Modbus.Simulator
     public sealed class ModbusRtuProtocol : ModbusProtocol
     {
         private const int MaxFrameLength = 256;
+        private const int FixedRequestLength = 8;
 
         public ModbusRtuProtocol(ModbusAddressSpace addressSpace) : base(addressSpace) { }
 
         /// <summary>
-        /// On a serial line RTU frames end with silence; over TCP one read stands for one frame.
+        /// On a serial line RTU frames end with silence; over TCP the requests of functions 0x01
+        /// to 0x06 (unit id, function, address, quantity or value, CRC) are read whole by their
+        /// fixed length, and any other request is what the next read brings.
         /// </summary>
         public override async Task<byte[]> ReadRequestAsync(Stream stream)
         {
             var frame = new byte[MaxFrameLength];
-            int read = await stream.ReadAsync(frame, 0, frame.Length).ConfigureAwait(false);
-            if (read == 0) return null;
+            if (!await ReadExactlyAsync(stream, frame, 0, 2).ConfigureAwait(false)) return null;
 
-            Array.Resize(ref frame, read);
+            int length;
+            if (frame[1] >= 0x01 && frame[1] <= 0x06)
+            {
+                length = FixedRequestLength;
+                if (!await ReadExactlyAsync(stream, frame, 2, length - 2).ConfigureAwait(false)) return null;
+            }
+            else
+            {
+                int read = await stream.ReadAsync(frame, 2, frame.Length - 2).ConfigureAwait(false);
+                if (read == 0) return null;
+                length = 2 + read;
+            }
+
+            Array.Resize(ref frame, length);
             return frame;
         }
 

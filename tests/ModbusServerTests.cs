@@ -73,6 +73,13 @@ namespace Melvonor.Modbus.Simulator.Tests
                     Assert.False(client.Client.Poll(500000, SelectMode.SelectRead));
 
                     Assert.Equal(expected, Exchange(client, new byte[] { 1, 3, 0, 0, 0, 10, 0xC5, 0xCD }, expected.Length));
+
+                    // A request split over two TCP reads is still read whole.
+                    client.GetStream().Write(new byte[] { 1, 6, 0 }, 0, 3);
+                    Thread.Sleep(50);
+                    Assert.Equal(new byte[] { 1, 6, 0, 5, 0xBE, 0xEF, 0xA9, 0xE7 },
+                        Exchange(client, new byte[] { 5, 0xBE, 0xEF, 0xA9, 0xE7 }, 8));
+                    Assert.Equal(0xBEEF, plc.Registers[5].Value);
                 }
             }
             finally
