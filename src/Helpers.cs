@@ -296,9 +296,8 @@ namespace Melvonor.Modbus.Simulator
 
             Errors[propertyName] = errorsForName;
 
-            // ErrorsChanged is raised only when errors exist, so clearing an earlier error does
-            // not notify the view.
-            if (errorsForName.Count > 0) NotifyErrorsChanged(propertyName);
+            // Raised also when no error is left, so the view takes down an earlier one.
+            NotifyErrorsChanged(propertyName);
         }
 
         public double? Interval { get { return m_interval.Value; } set { if (m_interval.Value == value) return; m_interval.Value = value; OnPropertyChanged(IntervalPropertyName); } }

@@ -118,13 +118,14 @@ namespace Melvonor.Modbus.Simulator
         // While Processing is true the command cannot execute, so a second click cannot start or
         // stop again until this call finishes.
         this.Processing = true;
+        // Awaited on the caller's context, so the flags below change on the UI thread.
         if (this.IsStarted)
         {
-          await this.StopAsync().ConfigureAwait(false);
+          await this.StopAsync();
         }
         else
         {
-          await this.StartAsync().ConfigureAwait(false);
+          await this.StartAsync();
         }
       }
       finally
@@ -532,11 +533,8 @@ namespace Melvonor.Modbus.Simulator
       // Assign the Error Message
       Errors[propertyName] = errorsCollection;
 
-      // Notifies Errors
-      if (errorsCollection.Count > 0)
-      {
-        NotifyErrorsAndCommands(propertyName);
-      }
+      // Notifies Errors, also when none is left, so the view takes down an earlier one
+      NotifyErrorsAndCommands(propertyName);
     }
 
     /// <summary>
@@ -577,11 +575,8 @@ namespace Melvonor.Modbus.Simulator
       // Assign the Error Message
       Errors[propertyName] = errorsCollection;
 
-      // Notifies Errors
-      if (errorsCollection.Count > 0)
-      {
-        NotifyErrorsAndCommands(propertyName);
-      }
+      // Notifies Errors, also when none is left, so the view takes down an earlier one
+      NotifyErrorsAndCommands(propertyName);
     }
 
     /// <summary>

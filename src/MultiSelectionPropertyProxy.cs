@@ -54,14 +54,13 @@ namespace Melvonor.Modbus.Simulator
 			}
 			set
 			{
-				if (m_elementsMap.Count < 1)
+				// A null from a cleared editor is ignored, so the selected items keep their values.
+				if (m_elementsMap.Count < 1 || !value.HasValue)
 				{
 					return;
 				}
 				foreach(var entry in m_elementsMap.Values)
 				{
-					// A null assignment while items are selected throws here, since value.Value
-					// requires a value.
 					m_setter.Invoke(entry, value.Value);
 				}
 				OnPropertyChanged(ValuePropertyName);

@@ -73,6 +73,17 @@ namespace Melvonor.Modbus.Simulator.Tests
                 aggregator.Registers[3].Value = 9;
                 Assert.Equal(9, first.Registers[3].Value);
                 Assert.Equal(8, second.Registers[3].Value);
+
+                // A cleared editor writes null, which leaves the PLCs as they are.
+                aggregator.Interval = null;
+                Assert.Equal(500, first.Interval);
+
+                // A valid interval tells the view that its errors changed, so an earlier error goes.
+                Assert.False(aggregator.HasErrors);
+                var errorsChanged = new List<string>();
+                aggregator.ErrorsChanged += (sender, e) => errorsChanged.Add(e.PropertyName);
+                aggregator.Interval = 700;
+                Assert.Contains("Interval", errorsChanged);
             }
             finally
             {
