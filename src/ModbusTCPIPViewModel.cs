@@ -13,8 +13,8 @@ namespace Melvonor.Modbus.Simulator
         /// The counts are static, so changing them only affects simulators created later; existing
         /// address spaces keep their size.
         /// </summary>
-        private static byte s_coilNumber = 30;
-        private static byte s_registerNumber = 20;
+        private static byte s_coilNumber = DefaultCoilNumberCount;
+        private static byte s_registerNumber = DefaultRegisterNumberCount;
 
         public const byte DefaultRegisterNumberCount = 20;
         public const byte DefaultCoilNumberCount = 30;
@@ -147,7 +147,7 @@ namespace Melvonor.Modbus.Simulator
 
             foreach (var item in Coils)
             {
-                item.Value = ((s_rnd.Next() % 2) == 0) ? true : false;
+                item.Value = (s_rnd.Next() % 2) == 0;
             }
         }
 
