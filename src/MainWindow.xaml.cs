@@ -52,14 +52,13 @@ namespace Melvonor.Modbus.Simulator
 				return;
 			}
 
-			TextBox t = sender as TextBox;
-			TraversalRequest tRequest = new TraversalRequest(FocusNavigationDirection.Down);
-			if (t != null)
+			TextBox textBox = sender as TextBox;
+			TraversalRequest request = new TraversalRequest(FocusNavigationDirection.Down);
+			if (textBox != null)
 			{
 				// Return moves focus to the next control, which commits the edit; the key stays
 				// unhandled when focus cannot move.
-				bool tKeyUpHandled = t.MoveFocus(tRequest);
-				if (tKeyUpHandled)
+				if (textBox.MoveFocus(request))
 				{
 					e.Handled = true;
 				}
@@ -68,10 +67,10 @@ namespace Melvonor.Modbus.Simulator
 
 		private void txt_GotKeyboardFocus(object sender, KeyboardFocusChangedEventArgs e)
 		{
-			TextBox t = sender as TextBox;
-			if (t != null)
+			TextBox textBox = sender as TextBox;
+			if (textBox != null)
 			{
-				t.SelectAll();
+				textBox.SelectAll();
 			}
 		}
 
@@ -97,7 +96,7 @@ namespace Melvonor.Modbus.Simulator
 			// Padding is the filler header right of the last column and has no column to sort by.
 			if (headerClicked != null && headerClicked.Role != GridViewColumnHeaderRole.Padding)
 			{
-				System.ComponentModel.ListSortDirection direction;
+				ListSortDirection direction;
 				// A new header always starts ascending; clicking the same header again toggles the
 				// direction.
 				if (headerClicked != _lastHeaderClicked)
@@ -113,15 +112,15 @@ namespace Melvonor.Modbus.Simulator
 					direction = ListSortDirection.Ascending;
 				}
 
-				var columnBinding = headerClicked.Column.Header as string;
+				var sortBy = headerClicked.Column.Header as string;
 				// The header text doubles as the sort property name, except "Sim", which sorts by
 				// Number.
-				if (columnBinding == "Sim")
+				if (sortBy == "Sim")
 				{
-					columnBinding = nameof(ModbusTCPIPViewModel.Number);
+					sortBy = nameof(ModbusTCPIPViewModel.Number);
 				}
 
-				Sort(columnBinding, direction);
+				Sort(sortBy, direction);
 
 				if (direction == ListSortDirection.Ascending)
 				{
